@@ -323,7 +323,7 @@ namespace WindowsFormsApp1
                 {
                     // 强制退出，不保留任何弹出对话框
                     excelApp.Quit();
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(excelApp);
+                    ReleaseComObject(excelApp);
                     // 确保Excel进程被终止
                     GC.Collect();
                     GC.WaitForPendingFinalizers();
