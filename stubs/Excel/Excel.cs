@@ -242,8 +242,9 @@ namespace Microsoft.Office.Interop.Excel
         // The numbers of a one-column range, with their positions in it.
         private static IEnumerable<(int Position, double Value)> Numbers(Range range)
         {
+            var sheet = range.Sheet.Sheet;
             for (int row = range.Top; row <= range.Bottom; row++)
-                if (range.Sheet.Sheet.Cells[row, range.Left].Value is double number)
+                if (sheet.Cells[row, range.Left].Value is double number)
                     yield return (row - range.Top + 1, number);
         }
     }
