@@ -97,7 +97,10 @@ namespace WindowsFormsApp1
                     catch
                     {
                         // 如果没找到，创建新工作表
+                        Microsoft.Office.Interop.Excel.Worksheet oldSheet = dataSheet;
                         dataSheet = workbook.Sheets.Add() as Microsoft.Office.Interop.Excel.Worksheet;
+                        // 清空失败的同名旧表先删除，新表才能使用该名称
+                        oldSheet?.Delete();
                         dataSheet.Name = name;
                     }
                 }
@@ -168,19 +171,16 @@ namespace WindowsFormsApp1
                         // 找出电流列中的最大值及其所在行
                         // 获取电流列中的最大值
                         object MaxValue = excelApp.WorksheetFunction.Max(cur_Column);
-                        // The returned peak is the maximum current truncated to Int16, not a
-                        // frequency despite the variable name; a current above 32767 throws
-                        // OverflowException.
-                        CurMostFre = Convert.ToInt16(MaxValue);
                         // 获取最大值所在的行索引
                         object search = excelApp.WorksheetFunction.Match(MaxValue, cur_Column, 0);
                         int maxRowIndex = cur_Column.Cells[Convert.ToInt32(search)].Row;
                         // 计算区域
                         int fre_CurMost = Convert.ToInt32(dataSheet.Cells[maxRowIndex, 1].Value);
+                        // 返回电流最大处的频率
+                        CurMostFre = fre_CurMost;
                         // Window is the peak frequency plus and minus the step, floored at 0.
                         // Example: peak at 150 Hz with step 20 gives 130 to 170; peak at 10 gives
-                        // 0 to 30, and Match then fails for 0 unless a frequency of 0 or less
-                        // exists.
+                        // 0 to 30. A start below the first frequency starts at row 2.
                         int start_value = Math.Max(0, fre_CurMost - FrequencyRangeStep);
                         int end_value = fre_CurMost + FrequencyRangeStep;
                         int start_row = 2;
@@ -192,14 +192,14 @@ namespace WindowsFormsApp1
                         // target, so column A must be sorted ascending; the +1 turns a position
                         // inside A2:A{lastRow} into a sheet row. Example: frequencies 100,110,120
                         // in A2:A4, target 112 gives position 2, row 3.
-                        start_row = Convert.ToInt32(excelApp.WorksheetFunction.Match(start_value, fre_Column, 1)) + 1;
+                        start_row = start_value < Convert.ToDouble(dataSheet.Cells[2, 1].Value) ? 2 : Convert.ToInt32(excelApp.WorksheetFunction.Match(start_value, fre_Column, 1)) + 1;
                         end_row = Convert.ToInt32(excelApp.WorksheetFunction.Match(end_value, fre_Column, 1)) + 1;
 
                     }
                     catch 
                     { 
-                        // When either bound lies below the first frequency, both fall back to row
-                        // 2, so only the first data row is highlighted and charted.
+                        // When the end lies below the first frequency, both fall back to row 2,
+                        // so only the first data row is highlighted and charted.
                         MessageBox.Show("无法找到对应范围值");
                         start_row = 2;
                         end_row = 2;

@@ -60,7 +60,7 @@ public class MyFlieSaveTests
     [Fact]
     public void SessionOnNewFileWritesRowsAndChartsTheWindowAroundThePeak()
     {
-        Assert.Equal(35, Session("扫频1", 10, 100, 10, 110, 20, 120, 35, 130, 30, 140, 15, 150, 5));
+        Assert.Equal(120, Session("扫频1", 10, 100, 10, 110, 20, 120, 35, 130, 30, 140, 15, 150, 5));
 
         Assert.Empty(messages);
         using (var package = new ExcelPackage(new FileInfo(Book)))
@@ -80,8 +80,8 @@ public class MyFlieSaveTests
     {
         Session("扫频1", 10, 100, 10, 110, 20, 120, 35, 130, 30);
 
-        Assert.Equal(8, Session("扫频1", 10, 200, 5, 210, 8, 220, 6));
-        Assert.Equal(12, Session("扫频2", 0, 300, 12));
+        Assert.Equal(210, Session("扫频1", 10, 200, 5, 210, 8, 220, 6));
+        Assert.Equal(300, Session("扫频2", 0, 300, 12));
 
         Assert.Empty(messages);
 
@@ -97,17 +97,17 @@ public class MyFlieSaveTests
     }
 
     [Fact]
-    public void WindowStartingBelowTheFirstFrequencyFallsBackToRowTwo()
+    public void WindowStartingBelowTheFirstFrequencyStartsAtRowTwo()
     {
-        Assert.Equal(30, Session("扫频1", 20, 100, 10, 110, 30, 120, 20));
+        Assert.Equal(110, Session("扫频1", 20, 100, 10, 110, 30, 120, 20, 140, 5));
 
-        Assert.Equal(new[] { "无法找到对应范围值" }, messages);
+        Assert.Empty(messages);
 
         using (var package = new ExcelPackage(new FileInfo(Book)))
         {
             var sheet = package.Workbook.Worksheets["扫频1"];
-            Assert.Equal(new[] { Orange, Red, "" }, Enumerable.Range(2, 3).Select(row => Fill(sheet, row)));
-            Assert.Equal("'扫频1'!$B$2", ((ExcelChart)Assert.Single(sheet.Drawings)).Series[0].Series);
+            Assert.Equal(new[] { Orange, Red, Orange, "" }, Enumerable.Range(2, 4).Select(row => Fill(sheet, row)));
+            Assert.Equal("'扫频1'!$B$2:$B$4", ((ExcelChart)Assert.Single(sheet.Drawings)).Series[0].Series);
         }
     }
 

@@ -130,6 +130,8 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         public ChartObjects ChartObjects() => new ChartObjects(this);
+
+        public void Delete() => book.Package.Workbook.Worksheets.Delete(name);
     }
 
     public class Range
