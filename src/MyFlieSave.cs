@@ -166,8 +166,8 @@ namespace WindowsFormsApp1
 
                     try
                     {
-                        cur_Column = dataSheet.Range[string.Format("B2:B{0}", lastRow)] as Microsoft.Office.Interop.Excel.Range;
-                        fre_Column = dataSheet.Range[string.Format("A2:A{0}", lastRow)] as Microsoft.Office.Interop.Excel.Range;
+                        cur_Column = dataSheet.Range[string.Format("B2:B{0}", lastRow)];
+                        fre_Column = dataSheet.Range[string.Format("A2:A{0}", lastRow)];
                         // 找出电流列中的最大值及其所在行
                         // 获取电流列中的最大值
                         object MaxValue = excelApp.WorksheetFunction.Max(cur_Column);
@@ -207,11 +207,11 @@ namespace WindowsFormsApp1
 
 
                         // 为拟合区域添加浅橙色底色
-                    dataRange = dataSheet.Range[string.Format("A{0}:B{1}", start_row, end_row)] as Microsoft.Office.Interop.Excel.Range;
+                    dataRange = dataSheet.Range[string.Format("A{0}:B{1}", start_row, end_row)];
                         dataRange.Interior.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.Orange);
 
                         // 电流最大值所在行
-                    CurMaxRanges = dataSheet.Range[string.Format("A{0}:B{1}", maxRowIndex, maxRowIndex)] as Microsoft.Office.Interop.Excel.Range;
+                    CurMaxRanges = dataSheet.Range[string.Format("A{0}:B{1}", maxRowIndex, maxRowIndex)];
                         // The red peak row is painted after the orange range so it stays red when
                         // inside that range.
                         CurMaxRanges.Interior.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.Red);
